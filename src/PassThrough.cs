@@ -4,6 +4,8 @@ using UnityEngine;
 
 namespace Drarizo.TameLeash
 {
+    internal enum PassThroughMode { Off, Following, All }
+
     // What Plugin.PassThroughTames does: which players walk through which tames (and the reverse, since collisions are
     // mutual). The whole scene is re-evaluated every 0.2 s, with colliders toggled through Physics.IgnoreCollision.
     internal static class PassThrough
