@@ -48,11 +48,11 @@ public static class Program
         Character troll = Prefabs.Spawn<Character>("Troll", new Vector3(45f, 0f, 0f));
         for (int frame = 1; frame <= 300; frame++)
         {
+            if (frame == 10)
+                EnemyHud.instance.ShowHud(wolf.GetComponent<Character>(), false);
             Frame(manager);
             if (frame > 60 && frame <= 160)
                 ann.transform.position += new Vector3(0.2f, 0f, 0f);
-            if (frame == 10)
-                EnemyHud.instance.ShowHud(wolf.GetComponent<Character>(), false);
             if (frame == 170)
                 troll.Damage(new HitData { m_damage = 10f, m_attacker = ann });
             var target = Traverse.Create(wolf).Field("m_targetCreature").GetValue<Character>();
