@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Drarizo.TameLeash;
 using HarmonyLib;
 using UnityEngine;
 
@@ -20,7 +19,7 @@ namespace Drarizo.TameLeash
 
         private const string FollowDistanceModGuid = "blacks7ar.FollowDistance";
 
-        internal static new ManualLogSource Log;
+        internal static ManualLogSource Log;
         internal static ConfigEntry<float> FollowDistance;
         internal static ConfigEntry<bool> KeepAway;
         internal static ConfigEntry<float> KeepAwayDistance;
@@ -177,7 +176,7 @@ namespace Drarizo.TameLeash
                     Logger.LogInfo(info == null
                         ? "BaseAI." + methodName + ": NOT patched"
                         : "BaseAI." + methodName + " patched by: " + string.Join(", ", info.Owners) +
-                          " " + string.Format("(prefixes={0}, postfixes={1}, transpilers={2})",
+                          string.Format(" (prefixes={0}, postfixes={1}, transpilers={2})",
                               info.Prefixes.Count, info.Postfixes.Count, info.Transpilers.Count));
                 }
             }
@@ -188,11 +187,10 @@ namespace Drarizo.TameLeash
             // drops below 1, the lowest allowed value.
             if (KeepAway.Value && FollowDistance.Value - 1f <= KeepAwayDistance.Value)
             {
-                Logger.LogWarning(
-                    string.Format("Keep Away is on but can't work: Follow Distance ({0:0.#}) minus 1 must be greater than ",
-                        FollowDistance.Value) +
-                    string.Format("Keep Away Distance ({0:0.#}). Lower Keep Away Distance to ", KeepAwayDistance.Value) +
-                    string.Format("{0:0} or less, or raise Follow Distance.", Mathf.Max(1f, Mathf.Ceil(FollowDistance.Value - 1f) - 1f)));
+                Logger.LogWarning(string.Format(
+                    "Keep Away is on but can't work: Follow Distance ({0:0.#}) minus 1 must be greater than " +
+                    "Keep Away Distance ({1:0.#}). Lower Keep Away Distance to {2:0} or less, or raise Follow Distance.",
+                    FollowDistance.Value, KeepAwayDistance.Value, Mathf.Max(1f, Mathf.Ceil(FollowDistance.Value - 1f) - 1f)));
             }
             // The check is keyed by the other plugin's GUID. It only warns and does not change
             // that plugin's behaviour.
