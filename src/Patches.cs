@@ -82,7 +82,7 @@ namespace Drarizo.TameLeash
         private static void FindEnemyPostfix(BaseAI __instance, ref Character __result)
         {
             Player player = FollowedPlayer(__instance);
-            if (__result != null && player != null && Plugin.Enabled.Value && Distance(__result, player) > Plugin.GuardRadius.Value)
+            if (__result != null && player != null && Plugin.GuardEnabled.Value && Distance(__result, player) > Plugin.GuardRadius.Value)
             {
                 Decide(__instance, "ignores " + __result.m_name + " beyond Guard Radius");
                 __result = null;
@@ -115,7 +115,7 @@ namespace Drarizo.TameLeash
                 Decide(__instance, "assists against " + _assistTarget.m_name);
                 TargetCreature(__instance) = _assistTarget;
             }
-            else if (target != null && Plugin.Enabled.Value && Distance(target, player) > releaseRadius)
+            else if (target != null && Plugin.GuardEnabled.Value && Distance(target, player) > releaseRadius)
             {
                 Decide(__instance, "releases " + target.m_name);
                 TargetCreature(__instance) = null;

@@ -24,7 +24,7 @@ namespace Drarizo.TameLeash
         internal static ConfigEntry<bool> KeepAway;
         internal static ConfigEntry<float> KeepAwayDistance;
         internal static ConfigEntry<float> KeepAwayDelay;
-        internal static ConfigEntry<bool> Enabled;
+        internal static ConfigEntry<bool> GuardEnabled;
         internal static ConfigEntry<float> GuardRadius;
         internal static ConfigEntry<float> ReleaseRadius;
         internal static ConfigEntry<bool> DebugLog;
@@ -78,7 +78,7 @@ namespace Drarizo.TameLeash
                     "How many seconds a tame must stay too close before it walks away. Leaves you time to mount, pet or feed it.",
                     new AcceptableValueRange<float>(0f, 30f)));
 
-            Enabled = Config.Bind(
+            GuardEnabled = Config.Bind(
                 "General", "Enabled", true,
                 "Turns the guard radius on or off.");
             GuardRadius = Config.Bind(
